@@ -90,10 +90,10 @@ public static class ArtifactTrinketAutoRegistrar
             var ioRef = io;
             // Artifacts supply a single copy, and no stack fields are set on them.
             TrinketRegistry.RegisterTrinket(
-                id, def.title, def.description, mod: def.flavor,
-                requiredCount: 1, hintTime: 0f, alignmentOrder: 0,
-                sprite: icon ?? io.itemData?.normalSprite,
-                supplyCase: () => new System.Collections.Generic.List<Item_Object> { ioRef });
+                id, def.title, def.description, flavorText: def.flavor,
+                cost: 1, scoreMultiplierBonus: 0f, scoreBonus: 0,
+                icon: icon ?? io.itemData?.normalSprite,
+                itemsToGrantFactory: () => new System.Collections.Generic.List<Item_Object> { ioRef });
             if (TrinketRegistry._registry.TryGetValue(id, out var entry))
             {
                 entry.titleColor = def.color;

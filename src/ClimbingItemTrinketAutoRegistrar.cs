@@ -89,9 +89,9 @@ public static class ClimbingItemTrinketAutoRegistrar
             var ioRef = io;
             var idCopy = id;
             TrinketRegistry.RegisterTrinket(
-                id, def.title, def.description, mod: "",
-                requiredCount: 1, hintTime: 0f, alignmentOrder: 0, sprite: icon,
-                supplyCase: () =>
+                id, def.title, def.description, flavorText: "",
+                cost: 1, scoreMultiplierBonus: 0f, scoreBonus: 0, icon: icon,
+                itemsToGrantFactory: () =>
                 {
                     // The supply lambda returns max(1, stackCount) references to one Item_Object.
                     // For example, a stackCount of 3 gives a list of three entries.

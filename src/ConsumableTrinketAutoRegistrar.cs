@@ -107,9 +107,9 @@ public static class ConsumableTrinketAutoRegistrar
             var ioRef = io;
             var idCopy = id;
             TrinketRegistry.RegisterTrinket(
-                id, def.title, def.description, mod: "",
-                requiredCount: 1, hintTime: 0f, alignmentOrder: 0, sprite: icon,
-                supplyCase: () =>
+                id, def.title, def.description, flavorText: "",
+                cost: 1, scoreMultiplierBonus: 0f, scoreBonus: 0, icon: icon,
+                itemsToGrantFactory: () =>
                 {
                     // The count is read when the supply lambda runs, not at registration, so it
                     // follows the entry's current stackCount. It is clamped to at least 1: a

@@ -66,7 +66,7 @@ namespace TrinketAndBindingFramework
         {
             CustomModeRegistry.Register(ModeId, Title,
                 "This place is giving me deja vu...",
-                CustomModeRegistry.Difficulty.Medium);
+                CustomModeRegistry.Difficulty.Medium, null);
             CustomModeRegistry.InjectIntoGamemode("Parasite", new[] { ModeId });
             // Creating the Driver here starts the per-frame EndlessProps tick from registration
             // on.

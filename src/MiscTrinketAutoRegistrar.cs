@@ -88,9 +88,9 @@ public static class MiscTrinketAutoRegistrar
             var ioRef = io;
             var idCopy = id;
             TrinketRegistry.RegisterTrinket(
-                id, def.title, def.description, mod: "",
-                requiredCount: 1, hintTime: 0f, alignmentOrder: 0, sprite: icon,
-                supplyCase: () =>
+                id, def.title, def.description, flavorText: "",
+                cost: 1, scoreMultiplierBonus: 0f, scoreBonus: 0, icon: icon,
+                itemsToGrantFactory: () =>
                 {
                     // The count comes from the entry at supply time and is clamped to at least 1.
                     // A stackCount of 4 yields four references to the same item.

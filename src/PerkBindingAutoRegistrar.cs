@@ -201,28 +201,28 @@ namespace TrinketAndBindingFramework
                     // A cost of zero or less is registered as 1.
                     TrinketRegistry.RegisterTrinket(
                         key, title,
-                        shortDescription: perk.description ?? "",
+                        description: perk.description ?? "",
                         flavorText:       perk.flavorText  ?? "",
                         cost:             perk.cost > 0 ? perk.cost : 1,
-                        x: 0, y: 0,
-                        sprite: perk.icon,
-                        meshAnchorName: null,
-                        charControllerSOsProvider: provider,
-                        maxStacks: 0);
+                        scoreMultiplierBonus: 0, scoreBonus: 0,
+                        icon: perk.icon,
+                        itemsToGrantFactory: null,
+                        perksToGrantFactory: provider,
+                        pouchesToGrant: 0);
                     trinkets++;
                 }
                 else
                 {
                     TrinketRegistry.RegisterBinding(
                         key, title,
-                        shortDescription: perk.description ?? "",
+                        description: perk.description ?? "",
                         flavorText:       perk.flavorText  ?? "",
                         cost:             perk.cost > 0 ? perk.cost : 1,
-                        x: 0, y: 0,
-                        sprite: perk.icon,
-                        meshAnchorName: null,
-                        charControllerSOsProvider: provider,
-                        maxStacks: 0);
+                        scoreMultiplierBonus: 0, scoreBonus: 0,
+                        icon: perk.icon,
+                        itemsToGrantFactory: null,
+                        perksToGrantFactory: provider,
+                        pouchesToGrant: 0);
                     bindings++;
                 }
 

@@ -90,7 +90,7 @@ namespace TrinketAndBindingFramework
         public static void Register()
         {
             CustomModeRegistry.Register(ModeId, Title, "It's oddly chilly in here.",
-                CustomModeRegistry.Difficulty.Medium, v => Enabled = v, null, startsActive: true);
+                CustomModeRegistry.Difficulty.Medium, v => Enabled = v, null, disablesLeaderboards: true);
             // ColorOverride is set only when the registry holds the entry.
             if (CustomModeRegistry._modes.TryGetValue(ModeId, out var sb12))
                 sb12.ColorOverride = TrinketPickerSectionPatch.GalnoZoHeaderColorPublic;

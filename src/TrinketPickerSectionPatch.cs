@@ -79,7 +79,7 @@ namespace TrinketAndBindingFramework
                 EnsureFrameworkCreditLabel(__instance, font);
 
                 // Trinket picker: flat "All" outer containing WK + GalnoZo's + modded sections
-                BuildSections(__instance.trinketIconRoot, "trinkets",
+                BuildSections(__instance, __instance.trinketIconRoot, "trinkets",
                     outerLabel: "All",
                     wkLabel: "White Knuckle",
                     galnozoLabel: "GalnoZo's Trinkets",
@@ -89,7 +89,7 @@ namespace TrinketAndBindingFramework
                     horizontalNudge: +5f);
 
                 // Binding picker: flat "All" outer containing WK + GalnoZo's sections
-                BuildSections(__instance.bindingIconRoot, "bindings",
+                BuildSections(__instance, __instance.bindingIconRoot, "bindings",
                     outerLabel: "All",
                     wkLabel: "White Knuckle",
                     galnozoLabel: "GalnoZo's Bindings",
@@ -536,7 +536,8 @@ namespace TrinketAndBindingFramework
 
         // Shared section-builder. Parameterised per picker tab so the trinket
         // and binding pickers get structurally similar but tint-independent layouts.
-        private static void BuildSections(Transform iconRoot,
+        private static void BuildSections(UI_TrinketPicker picker,
+                                          Transform iconRoot,
                                           string keyPrefix,
                                           string outerLabel,
                                           string wkLabel,
@@ -579,6 +580,10 @@ namespace TrinketAndBindingFramework
                 if (child == null) continue;
                 UI_TrinketPicker_Icon uiIcon = child.GetComponent<UI_TrinketPicker_Icon>();
                 if (uiIcon == null) continue;
+                // An entry that a mod hid from this picker keeps its icon inactive, so a section
+                // left without active icons hides.
+                var visibility = TrinketRegistry.FindEntryForTrinket(uiIcon.trinket)?.pickerVisible;
+                if (visibility != null) child.gameObject.SetActive(visibility(picker));
 
                 string modName;
                 string component;

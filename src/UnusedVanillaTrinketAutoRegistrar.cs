@@ -64,10 +64,10 @@ public static class UnusedVanillaTrinketAutoRegistrar
             var sprite = io.itemData?.normalSprite;
             var ioRef = io;
             TrinketRegistry.RegisterTrinket(
-                id, def.title, def.description, mod: "",
-                requiredCount: 1, hintTime: 0f, alignmentOrder: 0, sprite: sprite,
-                supplyCase: () => new System.Collections.Generic.List<Item_Object> { ioRef },
-                unknownCaptionOverride: null, maxStacks: 0);
+                id, def.title, def.description, flavorText: "",
+                cost: 1, scoreMultiplierBonus: 0f, scoreBonus: 0, icon: sprite,
+                itemsToGrantFactory: () => new System.Collections.Generic.List<Item_Object> { ioRef },
+                perksToGrantFactory: null, pouchesToGrant: 0);
             if (TrinketRegistry._registry.TryGetValue(id, out var entry))
             {
                 // These flags are set after registration because RegisterTrinket here takes none
