@@ -1,0 +1,18 @@
+// Stand-in for BepInEx 5's log levels; not BepInEx itself.
+using System;
+
+namespace BepInEx.Logging
+{
+    [Flags]
+    public enum LogLevel
+    {
+        None = 0,
+        Fatal = 1,
+        Error = 2,
+        Warning = 4,
+        Message = 8,
+        Info = 16,
+        Debug = 32,
+        All = Fatal | Error | Warning | Message | Info | Debug
+    }
+}
