@@ -29,10 +29,11 @@ public class GameEntity : MonoBehaviour
         return GetComponent<ObjectTagger>();
     }
 
-    // A copy of the given entity takes this one's place, parent and pose; this one is destroyed.
+    // A copy of the given entity takes this one's place, parent, pose and active state; this one is destroyed.
     public GameEntity ReplaceWith(GameEntity prefab)
     {
         GameEntity made = Instantiate(prefab, transform.position, transform.rotation, transform.parent);
+        made.gameObject.SetActive(gameObject.activeSelf);
         Destroy(gameObject);
         return made;
     }

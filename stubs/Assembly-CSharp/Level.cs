@@ -245,8 +245,9 @@ public class Event_Cold : MonoBehaviour
     {
         eventActive = b;
         ENT_Player player = ENT_Player.GetPlayer();
-        if (!b && instance != null && player != null) player.curBuffs.RemoveBuffContainer(instance.blizzardDebuff);
-        else if (b && instance != null && player != null) player.curBuffs.AddBuff(instance.blizzardDebuff);
+        if (instance == null || player == null) return;
+        if (b) player.curBuffs.AddBuff(instance.blizzardDebuff);
+        else player.curBuffs.RemoveBuffContainer(instance.blizzardDebuff);
     }
 
     void Awake()
