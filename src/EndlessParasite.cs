@@ -529,17 +529,17 @@ namespace TrinketAndBindingFramework
             int have = live.Count;
             // Nothing is logged when the count already matches.
             if (have == want) return;
-            // clones sort first, so surplus is taken from the end of the list
+            // clones sort last, so surplus taken from the end of the list is clones first
             live.Sort((a, b) =>
-                b.gameObject.name.Contains(CloneTag).CompareTo(
-                    a.gameObject.name.Contains(CloneTag)));
+                a.gameObject.name.Contains(CloneTag).CompareTo(
+                    b.gameObject.name.Contains(CloneTag)));
             // When want is 0, every live phage is disabled and the clone loop below does not run.
             for (int i = live.Count - 1; i >= want; i--)
             {
                 live[i].gameObject.SetActive(false);
                 live.RemoveAt(i);
             }
-            // When a clone sorts first, the new clone is copied from it, and its name gains a
+            // When only clones are live, the new clone is copied from one, and its name gains a
             // second CloneTag suffix.
             DEN_Phage source = live.Count > 0 ? live[0] : template;
             if (source != null)
