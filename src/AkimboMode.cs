@@ -15,7 +15,7 @@ namespace TrinketAndBindingFramework
 
         public static void Register()
         {
-            CustomModeRegistry.Register(ModeId, Title, "Two hands, two of everything.",
+            CustomModeRegistry.Register(ModeId, Title, "The Akimbo setting.",
                 CustomModeRegistry.Difficulty.Easy, null, null, true);
             // "*" adds the setting to every pooled gamemode.
             CustomModeRegistry.InjectIntoGamemode("*", ModeId);
