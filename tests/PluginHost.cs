@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -58,10 +59,12 @@ namespace Tests
 
         /// <summary>
         /// The game calls into the plug-in from its own code, with no mod's frame beneath; run on a
-        /// pool thread, a game method has no test frame beneath it either, so the plug-in's caller
+        /// thread of its own, a game method has no test frame beneath it either, so the plug-in's caller
         /// detection sees what it sees in the game.
         /// </summary>
-        public static void AsGame(Action gameMethod) => Task.Run(gameMethod).GetAwaiter().GetResult();
+        public static void AsGame(Action gameMethod) =>
+            // A long-running task gets a thread of its own; a plain one may run inline on the waiting test thread.
+            Task.Factory.StartNew(gameMethod, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default).GetAwaiter().GetResult();
 
         public void Dispose()
         {

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using BepInEx.Logging;
 using UnityEngine;
@@ -43,8 +44,9 @@ namespace BepInEx.Bootstrap
                 try
                 {
                     // In the game only loader and engine code lies under a plug-in's Awake; started
-                    // from a pool thread, no frame of the host's lies under it here either.
-                    loaded.Add(Task.Run(() => (BaseUnityPlugin)ManagerObject.AddComponent(type)).GetAwaiter().GetResult());
+                    // on a thread of its own, no frame of the host's lies under it here either.
+                    loaded.Add(Task.Factory.StartNew(() => (BaseUnityPlugin)ManagerObject.AddComponent(type),
+                        CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default).GetAwaiter().GetResult());
                 }
                 catch (Exception ex)
                 {
