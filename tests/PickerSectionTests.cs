@@ -150,6 +150,7 @@ namespace Tests
             Assert.Matches("^sub_modded_\\w+_sec5kit_items/group_modded_\\w+_sec5kit/group_modded_\\w+/group_modded_trinkets$", Chain(tr, "sec5_gear"));
             Assert.Matches("^(?!.*sec5kit).*/group_modded_trinkets$", Chain(tr, "sec5_plain"));
             Assert.Equal("sub_wk_vanilla_trinkets_bindings/group_wk_vanilla_bindings/group_wk_bindings", Chain(br, rig.Chain));
+            Assert.EndsWith("/group_galnozo_bindings", Chain(br, "galnozo_binding_nohammer"));
 
             const string vanilla = "group_wk_vanilla_trinkets", nest = "sub_wk_nest_items_trinkets";
             Assert.Equal(("FD44FF", "8A7BFF", "18420F", "E03434"),
