@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using BepInEx;
 using Newtonsoft.Json;
 using TMPro;
 using TrinketAndBindingFramework;
@@ -11,6 +12,15 @@ using UnityEngine.UI;
 using Xunit;
 using Button = UnityEngine.EventSystems.PointerEventData.InputButton;
 using Object = UnityEngine.Object;
+
+namespace EmberWorks
+{
+    [BepInPlugin("com.cicismods.emberworks", "Ember Works", "1.0")]
+    class EmberPlugin : BaseUnityPlugin
+    {
+        void Awake() => TrinketRegistry.RegisterTrinket("sec5_ember", "Ember", "d");
+    }
+}
 
 namespace Tests
 {
@@ -188,6 +198,13 @@ namespace Tests
             picker.gameObject.SetActive(false);
             HostLoop.Frame();
             Assert.Equal(0f, credit.alpha);
+        }
+
+        [Fact]
+        public void AModWithTheFrameworksGuidPrefixGoesUnderTheFrameworksGroup()
+        {
+            new GameObject("EmberWorks").AddComponent<EmberWorks.EmberPlugin>();
+            Assert.EndsWith("/group_galnozo_trinkets", Chain(rig.Picker().trinketIconRoot, "sec5_ember"));
         }
 
         [Fact]
