@@ -288,8 +288,14 @@ namespace TrinketAndBindingFramework
 
         static void BuildRows()
         {
+            // Each old row leaves the column before its Destroy, which the engine carries out only
+            // at the end of the frame, so Refresh reaches the new rows by index.
             for (int i = _content.childCount - 1; i >= 0; i--)
-                UnityEngine.Object.Destroy(_content.GetChild(i).gameObject);
+            {
+                Transform old = _content.GetChild(i);
+                old.SetParent(null, false);
+                UnityEngine.Object.Destroy(old.gameObject);
+            }
             // Stretched horizontally to the viewport, with the height fixed by row count. For
             // example, 10 rows make 240px against a 212px viewport, so the list scrolls.
             _content.sizeDelta = new Vector2(0f, RowH * All.Count);

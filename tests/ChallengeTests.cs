@@ -123,9 +123,14 @@ namespace Tests
             Assert.False(tip.gameObject.activeSelf);
             Assert.False(panel.Find("List").gameObject.activeSelf);
 
-            // A challenge registered after the build gets its row on the next refresh, and a
-            // second menu start replaces the panel.
+            // A challenge registered after the build reads under its own row at the next unfold,
+            // every row reading its own challenge; a second menu start replaces the panel.
             Challenges.Register("t11_late", "Late", "Registered late.", new string[0], gamemode: "nowhere");
+            panel.Find("Header").GetComponent<Button>().OnPointerClick(Left);
+            Assert.Equal(Challenges.All.Count, content.childCount);
+            for (int i = 0; i < Challenges.All.Count; i++)
+                Assert.Contains(Challenges.All[i].Title, content.GetChild(i).GetComponentInChildren<TextMeshProUGUI>().text);
+            panel.Find("Header").GetComponent<Button>().OnPointerClick(Left);
             new GameObject("MenuManager").AddComponent<MenuManager>().menu = canvas.Find("Menu").gameObject;
             HostLoop.Frame();
             Assert.Single(canvas.Cast<Transform>(), t => t.name == "GalnoZo_Challenges");
