@@ -636,13 +636,13 @@ namespace TrinketAndBindingFramework
             }
         }
 
-        /// The loop-room flag resets whenever a fresh gamemode starts.
-        static bool _loopRoomSeen = false;
+        /// The loop challenges whose loop room has been seen; reset whenever a fresh gamemode starts.
+        static readonly HashSet<string> _loopRoomSeen = new HashSet<string>();
         [HarmonyPatch(typeof(M_Gamemode), "StartFreshGamemode")]
         static class FreshRunPatch
         {
             [HarmonyPostfix]
-            static void Postfix() => _loopRoomSeen = false;
+            static void Postfix() => _loopRoomSeen.Clear();
         }
 
         /// A loop challenge clears on the first new level entered after its loop room
@@ -674,13 +674,12 @@ namespace TrinketAndBindingFramework
                     bool any = false;
                     foreach (Challenge c in All)
                     {
-                        if (!c.IsLoop || !InGamemode(gm, c.Gamemode)) continue;
-                        // The flag is shared by every loop challenge in this gamemode and is only
-                        // cleared by a fresh gamemode. Each later first entry re-judges, and
-                        // slower times are dropped by Complete.
+                        if (!c.IsLoop || (c.Gamemode != null && !InGamemode(gm, c.Gamemode))) continue;
+                        // Each challenge's own room is remembered until a fresh gamemode. Each
+                        // later first entry re-judges, and slower times are dropped by Complete.
                         if (room.IndexOf(c.LoopRoom, StringComparison.OrdinalIgnoreCase) >= 0)
-                            _loopRoomSeen = true;
-                        else if (_loopRoomSeen && Satisfied(c, saved, gm))
+                            _loopRoomSeen.Add(c.Id);
+                        else if (_loopRoomSeen.Contains(c.Id) && Satisfied(c, saved, gm))
                             any |= Complete(c, CL_GameManager.GetGametime());
                     }
                     if (any) Save();

@@ -221,10 +221,11 @@ namespace TrinketAndBindingFramework
 
         internal static void EnsureBuilt()
         {
-            // Runs again only when the number of registered modes changes. Modes that already have
-            // a RuntimeSetting are skipped, so each mode keeps one GamemodeSetting asset across
-            // calls.
-            if (_built && _builtModeCount == CustomModeRegistry._modes.Count) return;
+            // Runs again when the number of registered modes changes or a re-registered mode has no
+            // RuntimeSetting. Modes that already have one are skipped, so each mode keeps one
+            // GamemodeSetting asset across calls.
+            if (_built && _builtModeCount == CustomModeRegistry._modes.Count
+                && CustomModeRegistry._modes.Values.All(m => m.RuntimeSetting != null)) return;
             if (_alwaysUnlocked == null)
             {
                 _alwaysUnlocked = ScriptableObject.CreateInstance<ProgressionUnlock>();
@@ -270,6 +271,9 @@ namespace TrinketAndBindingFramework
             string gamemodeName = gm.gamemodeName ?? "";
             if (gm.gamemodeSettings == null)
                 gm.gamemodeSettings = new List<GamemodeSetting>();
+            // An asset left by a mode that was registered again belongs to no mode any more.
+            gm.gamemodeSettings.RemoveAll(s => s != null && s.name.StartsWith("GamemodeSetting_CustomMode_")
+                && !CustomModeRegistry._modes.Values.Any(m => m.RuntimeSetting == s));
             foreach (var mode in CustomModeRegistry._modes.Values)
             {
                 if (mode.RuntimeSetting == null) continue;

@@ -420,7 +420,7 @@ namespace TrinketAndBindingFramework
                     var p = new Placement { kind = kind, pos = root.InverseTransformPoint(at), yaw = local.eulerAngles.y };
                     GameObject go = Spawn(p, root);
                     if (go == null) return "spawn failed (see log)";
-                    // Added to both lists together so the counts stay equal and SyncLive keeps
+                    // Added to both lists together; SyncLive pairs by kind and spot, so it keeps
                     // this pairing.
                     Placements.Add(p);
                     _live.Add((p, go));
@@ -488,13 +488,18 @@ namespace TrinketAndBindingFramework
             Transform root = LevelRoot();
             if (root == null) return;
             var spawned = new List<GameObject>();
-            // Pairing goes by order and relies on instances having been created as direct children
-            // in Placements order. Cell spots under power-cell areas are not direct children and
-            // are not picked up.
+            // Only direct children count, so cell spots under power-cell areas are not picked up.
             foreach (Transform t in root)
                 if (t.name.StartsWith("GalnoZo_EP_")) spawned.Add(t.gameObject);
-            for (int i = 0; i < Placements.Count && i < spawned.Count; i++)
-                _live.Add((Placements[i], spawned[i]));
+            // Each instance pairs with the unpaired placement of its kind at its spot, so
+            // placements with no instance this pass (a non-shop pass, cells outside edit mode)
+            // take no other's.
+            foreach (GameObject go in spawned)
+            {
+                Placement p = Placements.Find(q => go.name == "GalnoZo_EP_" + q.kind && q.pos == go.transform.localPosition
+                                                   && !_live.Exists(l => l.p == q));
+                if (p != null) _live.Add((p, go));
+            }
             if (_selected >= _live.Count) _selected = _live.Count - 1;
         }
 

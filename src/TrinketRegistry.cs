@@ -311,9 +311,14 @@ namespace TrinketAndBindingFramework
                 if (!_pluginsByAsm.TryGetValue(asm, out var plugins))
                 {
                     plugins = new List<(string ns, string name, string guid)>();
-                    foreach (var type in asm.GetTypes())
+                    // A type that cannot load (a missing soft dependency) leaves a null; the rest
+                    // are still scanned.
+                    Type[] types;
+                    try { types = asm.GetTypes(); }
+                    catch (ReflectionTypeLoadException e) { types = e.Types; }
+                    foreach (var type in types)
                     {
-                        var attrs = type.GetCustomAttributes(typeof(BepInPlugin), false);
+                        var attrs = type?.GetCustomAttributes(typeof(BepInPlugin), false);
                         if (attrs != null && attrs.Length > 0 && attrs[0] is BepInPlugin info)
                             plugins.Add((type.Namespace ?? "", info.Name, info.GUID));
                     }

@@ -200,6 +200,12 @@ namespace Tests
             manager.gametime = 42f;
             Level("M_After").OnEnter();
             Assert.Equal(42f, (float)Record("t11_loop")["seconds"]);
+
+            // With no gamemode named, any run's mode will do.
+            Challenges.Register("t11_loop_any", "Loop anywhere", "", new string[0], loopRoom: "T11AnyRoom");
+            Level("M_T11AnyRoom").OnEnter();
+            Level("M_Beyond").OnEnter();
+            Assert.Equal(42f, (float)Record("t11_loop_any")["seconds"]);
         }
 
         [Fact]

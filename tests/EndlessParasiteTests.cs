@@ -370,5 +370,10 @@ public class EndlessParasiteTests : IDisposable
         host.Type("ep_clear");
         Reload();
         Assert.Contains("[0] terminal pos=(24.85, 14.00, -23.19) yaw=3", Say("ep_list"));
+        // None of the defaults is live here: the new prop still moves its own placement alone.
+        Assert.StartsWith("spawned vending #0", Say("ep_spawn vending"));
+        Press(KeyCode.UpArrow);
+        string[] rows = Say("ep_list").Split('\n');
+        Assert.Equal(("[0] terminal pos=(24.85, 14.00, -23.19) yaw=3", "[47] vending pos=(0.00, 0.00, 2.10) yaw=180"), (rows[0][1..], rows[47][1..]));
     }
 }
