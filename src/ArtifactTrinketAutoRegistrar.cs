@@ -87,13 +87,12 @@ public static class ArtifactTrinketAutoRegistrar
                 continue;
             }
 
-            var ioRef = io;
             // Artifacts supply a single copy, and no stack fields are set on them.
             TrinketRegistry.RegisterTrinket(
                 id, def.title, def.description, flavorText: def.flavor,
                 cost: 1, scoreMultiplierBonus: 0f, scoreBonus: 0,
                 icon: icon ?? io.itemData?.normalSprite,
-                itemsToGrantFactory: () => new System.Collections.Generic.List<Item_Object> { ioRef });
+                itemsToGrantFactory: () => new System.Collections.Generic.List<Item_Object> { io });
             if (TrinketRegistry._registry.TryGetValue(id, out var entry))
             {
                 entry.titleColor = def.color;

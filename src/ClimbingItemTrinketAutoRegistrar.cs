@@ -33,13 +33,13 @@ public static class ClimbingItemTrinketAutoRegistrar
 
     private static readonly ClimbingItemDef[] _items = new[]
     {
-        new ClimbingItemDef { title = "Rope Rebar",      prefabName = "Item_RebarRope",       color = "#D3D3D3", description = "Start with rope rebar." },
-        new ClimbingItemDef { title = "Explosive Rebar", prefabName = "Item_Rebar_Explosive", color = "#D3D3D3", description = "Start with explosive rebar." },
-        new ClimbingItemDef { title = "Rope",            prefabName = "Item_Rope",            color = "#D3D3D3", description = "Start with rope." },
-        new ClimbingItemDef { title = "Auto Piton",      prefabName = "Item_AutoPiton",       color = "#D3D3D3", description = "Start with auto pitons." },
-        new ClimbingItemDef { title = "Brick",           prefabName = "Item_Rubble",          color = "#D3D3D3", description = "Start with bricks." },
-        new ClimbingItemDef { title = "Piton",           prefabName = "Item_Piton",           color = "#D3D3D3", description = "Start with pitons." },
-        new ClimbingItemDef { title = "Rebar",           prefabName = "Item_Rebar",           color = "#D3D3D3", description = "Start with rebar." },
+        new ClimbingItemDef { title = "Rope Rebar",      prefabName = "Item_RebarRope",       color = LightGrey, description = "Start with rope rebar." },
+        new ClimbingItemDef { title = "Explosive Rebar", prefabName = "Item_Rebar_Explosive", color = LightGrey, description = "Start with explosive rebar." },
+        new ClimbingItemDef { title = "Rope",            prefabName = "Item_Rope",            color = LightGrey, description = "Start with rope." },
+        new ClimbingItemDef { title = "Auto Piton",      prefabName = "Item_AutoPiton",       color = LightGrey, description = "Start with auto pitons." },
+        new ClimbingItemDef { title = "Brick",           prefabName = "Item_Rubble",          color = LightGrey, description = "Start with bricks." },
+        new ClimbingItemDef { title = "Piton",           prefabName = "Item_Piton",           color = LightGrey, description = "Start with pitons." },
+        new ClimbingItemDef { title = "Rebar",           prefabName = "Item_Rebar",           color = LightGrey, description = "Start with rebar." },
         new ClimbingItemDef { title = "Bone Rebar",      prefabName = "Item_Rebar_Bone",      color = "#8A7BFF", description = "Start with bone rebar. Replenishes." },
         new ClimbingItemDef { title = "Holiday Piton",   prefabName = "Item_Piton_Holiday",   color = "#8DDDF5", description = "Start with holiday pitons." },
         new ClimbingItemDef { title = "Holiday Rebar",   prefabName = "Item_Rebar_Holiday",   color = "#8DDDF5", description = "Start with holiday rebar." },
@@ -56,14 +56,14 @@ public static class ClimbingItemTrinketAutoRegistrar
         if (_done) return;
         var contortionIcon = ContortionIconCache.Get();
 
-        bool anyUntilLoaded = false;
+        bool anyRegistered = false;
         bool allResolved = true;
 
         foreach (var def in _items)
         {
             string id = "cici_climb_" + def.prefabName;
             // An id that is already registered keeps its current settings and is not set up again.
-            if (TrinketRegistry._registry.ContainsKey(id)) { anyUntilLoaded = true; continue; }
+            if (TrinketRegistry._registry.ContainsKey(id)) { anyRegistered = true; continue; }
 
             Item_Object? io = null;
             // An exception from the lookup counts as "not loaded", and the entry is retried on a
@@ -83,11 +83,9 @@ public static class ClimbingItemTrinketAutoRegistrar
                 continue;
             }
 
-            anyUntilLoaded = true;
+            anyRegistered = true;
             // The cached contortion icon, when present, is used instead of the item's own sprite.
             var icon = contortionIcon ?? io.itemData?.normalSprite;
-            var ioRef = io;
-            var idCopy = id;
             TrinketRegistry.RegisterTrinket(
                 id, def.title, def.description, flavorText: "",
                 cost: 1, scoreMultiplierBonus: 0f, scoreBonus: 0, icon: icon,
@@ -95,10 +93,10 @@ public static class ClimbingItemTrinketAutoRegistrar
                 {
                     // The supply lambda returns max(1, stackCount) references to one Item_Object.
                     // For example, a stackCount of 3 gives a list of three entries.
-                    int n = TrinketRegistry._registry.TryGetValue(idCopy, out var e)
+                    int n = TrinketRegistry._registry.TryGetValue(id, out var e)
                              ? Mathf.Max(1, e.stackCount) : 1;
                     var list = new System.Collections.Generic.List<Item_Object>(n);
-                    for (int i = 0; i < n; i++) list.Add(ioRef);
+                    for (int i = 0; i < n; i++) list.Add(io);
                     return list;
                 });
             // Category Other puts climbing tools alongside the miscellaneous entries. Each starts
@@ -116,7 +114,7 @@ public static class ClimbingItemTrinketAutoRegistrar
         }
 
         if (allResolved) _done = true;
-        if (anyUntilLoaded)
+        if (anyRegistered)
             Plugin.Log?.LogInfo($"[AutoClimb] Pass complete — allResolved={allResolved}");
     }
 }

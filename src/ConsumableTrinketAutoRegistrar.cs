@@ -6,7 +6,7 @@
 //
 // Pattern:
 //   For each hand-authored prefab record, resolve the Item_Object via
-//   CL_AssetManager, capture it in an ioRef lambda, and supply one copy per
+//   CL_AssetManager, capture it in a lambda, and supply one copy per
 //   stack when queried.
 //
 // Dedupe prefix: "cici_consumable_<prefab>".
@@ -39,15 +39,15 @@ public static class ConsumableTrinketAutoRegistrar
     private static readonly ConsumableDef[] _items = new[]
     {
         new ConsumableDef { title = "Blink Eye",             prefabName = "Item_BlinkEye",              color = "#ED4040", description = "Start with Blink Eye(s)." },
-        new ConsumableDef { title = "Canned Food",           prefabName = "Item_Beans",                color = "#D3D3D3", description = "Start with canned food." },
+        new ConsumableDef { title = "Canned Food",           prefabName = "Item_Beans",                color = LightGrey, description = "Start with canned food." },
         new ConsumableDef { title = "Delta-0052",            prefabName = "Item_Beans_Periphery",       color = "#8EF6DD", description = "Start with Delta-0052." },
-        new ConsumableDef { title = "Food Bar",              prefabName = "Item_Food_Bar",             color = "#D3D3D3", description = "Start with food bars." },
-        new ConsumableDef { title = "Grub",                  prefabName = "Denizen_SlugGrub",          color = "#D3D3D3", description = "Start with grubs." },
-        new ConsumableDef { title = "Injector",              prefabName = "Item_Injector",             color = "#D3D3D3", description = "Start with injectors." },
+        new ConsumableDef { title = "Food Bar",              prefabName = "Item_Food_Bar",             color = LightGrey, description = "Start with food bars." },
+        new ConsumableDef { title = "Grub",                  prefabName = "Denizen_SlugGrub",          color = LightGrey, description = "Start with grubs." },
+        new ConsumableDef { title = "Injector",              prefabName = "Item_Injector",             color = LightGrey, description = "Start with injectors." },
         new ConsumableDef { title = "Inoculator",            prefabName = "Item_Inoculator",           color = "#18420F", description = "Start with inoculators." },
         new ConsumableDef { title = "Lemon Roach",           prefabName = "Denizen_Roach_Lemon",       color = "#FDED56", description = "Start with lemon roaches." },
         new ConsumableDef { title = "Milk",                  prefabName = "Item_Milk",                 color = "#8DDDF5", description = "Start with milk cartons." },
-        new ConsumableDef { title = "Pills",                 prefabName = "Item_Pillbottle",          color = "#D3D3D3", description = "Start with pill bottles." },
+        new ConsumableDef { title = "Pills",                 prefabName = "Item_Pillbottle",          color = LightGrey, description = "Start with pill bottles." },
         new ConsumableDef { title = "Hot Cocoa",             prefabName = "Item_Cocoa_Full",          color = "#8DDDF5", description = "Start with hot cocoa." },
         new ConsumableDef { title = "Cookie",                prefabName = "Item_Food_Cookie",          color = "#8DDDF5", description = "Start with cookies." },
         new ConsumableDef { title = "Candy Cauldron",        prefabName = "Item_CandyCauldron",       color = "#FFD454", description = "Start with candy cauldrons." },
@@ -68,7 +68,7 @@ public static class ConsumableTrinketAutoRegistrar
         if (_done) return;
         var contortionIcon = ContortionIconCache.Get();
 
-        bool anyUntilLoaded = false;
+        bool anyRegistered = false;
         bool allResolved = true;
 
         foreach (var def in _items)
@@ -78,7 +78,7 @@ public static class ConsumableTrinketAutoRegistrar
             string id = "cici_consumable_" + def.prefabName;
             // This entry was registered on an earlier pass. Its settings, including a changed
             // stackCount, are left as they are rather than reset.
-            if (TrinketRegistry._registry.ContainsKey(id)) { anyUntilLoaded = true; continue; }
+            if (TrinketRegistry._registry.ContainsKey(id)) { anyRegistered = true; continue; }
 
             Item_Object? io = null;
             // A lookup that throws is handled like a prefab that isn't there, and the entry is
@@ -99,13 +99,9 @@ public static class ConsumableTrinketAutoRegistrar
                 continue;
             }
 
-            anyUntilLoaded = true;
+            anyRegistered = true;
             // When the cached contortion icon exists, it replaces each item's own sprite.
             var icon = contortionIcon ?? io.itemData?.normalSprite;
-            // These locals are captured by the supply lambda, so it refers to this iteration's
-            // item and id.
-            var ioRef = io;
-            var idCopy = id;
             TrinketRegistry.RegisterTrinket(
                 id, def.title, def.description, flavorText: "",
                 cost: 1, scoreMultiplierBonus: 0f, scoreBonus: 0, icon: icon,
@@ -115,10 +111,10 @@ public static class ConsumableTrinketAutoRegistrar
                     // follows the entry's current stackCount. It is clamped to at least 1: a
                     // stackCount of 0 or a missing entry gives one copy, and a stackCount of 5
                     // gives five references to the same Item_Object.
-                    int n = TrinketRegistry._registry.TryGetValue(idCopy, out var e)
+                    int n = TrinketRegistry._registry.TryGetValue(id, out var e)
                              ? Mathf.Max(1, e.stackCount) : 1;
                     var list = new System.Collections.Generic.List<Item_Object>(n);
-                    for (int i = 0; i < n; i++) list.Add(ioRef);
+                    for (int i = 0; i < n; i++) list.Add(io);
                     return list;
                 });
             // These fields are set after RegisterTrinket because the call here passes none of
@@ -137,7 +133,7 @@ public static class ConsumableTrinketAutoRegistrar
 
         if (allResolved) _done = true;
         // Logs only when this pass registered or found at least one entry.
-        if (anyUntilLoaded)
+        if (anyRegistered)
             Plugin.Log?.LogInfo($"[AutoConsumables] Pass complete — allResolved={allResolved}");
     }
 }

@@ -41,13 +41,13 @@ public static class ItemTrinketAutoRegistrar
         if (_done) return;
         var contortionIcon = ContortionIconCache.Get();
 
-        bool anyUntilLoaded = false;
+        bool anyRegistered = false;
         bool allResolved = true;
 
         foreach (var def in _items)
         {
             string id = "cici_tool_" + def.prefabName;
-            if (TrinketRegistry._registry.ContainsKey(id)) { anyUntilLoaded = true; continue; }
+            if (TrinketRegistry._registry.ContainsKey(id)) { anyRegistered = true; continue; }
 
             Item_Object io = null;
             try
@@ -64,20 +64,18 @@ public static class ItemTrinketAutoRegistrar
                 continue;
             }
 
-            anyUntilLoaded = true;
+            anyRegistered = true;
             var icon = contortionIcon ?? io.itemData?.normalSprite;
-            var ioRef = io;
-            var idCopy = id;
             TrinketRegistry.RegisterTrinket(
                 id, def.title, def.description, flavorText: "",
                 cost: 1, scoreMultiplierBonus: 0f, scoreBonus: 0, icon: icon,
                 itemsToGrantFactory: () =>
                 {
                     // max(1, stackCount) references to the one Item_Object, read at grant time.
-                    int n = TrinketRegistry._registry.TryGetValue(idCopy, out var e)
+                    int n = TrinketRegistry._registry.TryGetValue(id, out var e)
                              ? Mathf.Max(1, e.stackCount) : 1;
                     var list = new System.Collections.Generic.List<Item_Object>(n);
-                    for (int i = 0; i < n; i++) list.Add(ioRef);
+                    for (int i = 0; i < n; i++) list.Add(io);
                     return list;
                 });
             if (TrinketRegistry._registry.TryGetValue(id, out var entry))
@@ -93,7 +91,7 @@ public static class ItemTrinketAutoRegistrar
         }
 
         if (allResolved) _done = true;
-        if (anyUntilLoaded)
+        if (anyRegistered)
             Plugin.Log?.LogInfo($"[AutoTool] Pass complete — allResolved={allResolved}");
     }
 }

@@ -32,11 +32,11 @@ public static class MiscTrinketAutoRegistrar
 
     private static readonly MiscDef[] _items = new[]
     {
-        new MiscDef { title = "Flare",            prefabName = "Item_Flaregun_Ammo",     color = "#D3D3D3", tier = 0, description = "Start with flare(s)." },
+        new MiscDef { title = "Flare",            prefabName = "Item_Flaregun_Ammo",     color = LightGrey, tier = 0, description = "Start with flare(s)." },
         new MiscDef { title = "Gold Roach",       prefabName = "Denizen_Roach_Gold",     color = "#FFD700", tier = 0, description = "Start with gold roaches." },
         new MiscDef { title = "Platinum Roach",   prefabName = "Denizen_Roach_Platinum", color = "#C0C0C0", tier = 0, description = "Start with platinum roaches." },
         new MiscDef { title = "Ruby Roach",       prefabName = "Denizen_Roach_Flying_Ruby", color = "#ED4040", tier = 0, description = "Start with ruby roaches." },
-        new MiscDef { title = "Tier 1 Floppy Disk", prefabName = "Item_Floppy_T1",        color = "#D3D3D3", tier = 1, description = "Start with tier 1 floppy disks." },
+        new MiscDef { title = "Tier 1 Floppy Disk", prefabName = "Item_Floppy_T1",        color = LightGrey, tier = 1, description = "Start with tier 1 floppy disks." },
         new MiscDef { title = "Tier 2 Floppy Disk", prefabName = "Item_Floppy_T2",        color = "#662E1C", tier = 2, description = "Start with tier 2 floppy disks." },
         new MiscDef { title = "Tier 3 Floppy Disk", prefabName = "Item_Floppy_T3",        color = "#493D06", tier = 3, description = "Start with tier 3 floppy disks." },
         new MiscDef { title = "10mm Ammo",        prefabName = "Item_10mm_Ammo",         color = "#8A7BFF", tier = 0, description = "Start with 10mm ammo for the handgun." },
@@ -54,7 +54,7 @@ public static class MiscTrinketAutoRegistrar
         if (_done) return;
         var contortionIcon = ContortionIconCache.Get();
 
-        bool anyUntilLoaded = false;
+        bool anyRegistered = false;
         bool allResolved = true;
 
         foreach (var def in _items)
@@ -62,7 +62,7 @@ public static class MiscTrinketAutoRegistrar
             string id = "cici_misc_" + def.prefabName;
             // An id that is already registered is left untouched, including its tier and stack
             // count.
-            if (TrinketRegistry._registry.ContainsKey(id)) { anyUntilLoaded = true; continue; }
+            if (TrinketRegistry._registry.ContainsKey(id)) { anyRegistered = true; continue; }
 
             Item_Object? io = null;
             // Throwing and returning null are handled alike: the entry is skipped and retried
@@ -82,11 +82,9 @@ public static class MiscTrinketAutoRegistrar
                 continue;
             }
 
-            anyUntilLoaded = true;
+            anyRegistered = true;
             // The cached contortion icon, when present, wins over the item's own sprite.
             var icon = contortionIcon ?? io.itemData?.normalSprite;
-            var ioRef = io;
-            var idCopy = id;
             TrinketRegistry.RegisterTrinket(
                 id, def.title, def.description, flavorText: "",
                 cost: 1, scoreMultiplierBonus: 0f, scoreBonus: 0, icon: icon,
@@ -94,10 +92,10 @@ public static class MiscTrinketAutoRegistrar
                 {
                     // The count comes from the entry at supply time and is clamped to at least 1.
                     // A stackCount of 4 yields four references to the same item.
-                    int n = TrinketRegistry._registry.TryGetValue(idCopy, out var e)
+                    int n = TrinketRegistry._registry.TryGetValue(id, out var e)
                              ? Mathf.Max(1, e.stackCount) : 1;
                     var list = new System.Collections.Generic.List<Item_Object>(n);
-                    for (int i = 0; i < n; i++) list.Add(ioRef);
+                    for (int i = 0; i < n; i++) list.Add(io);
                     return list;
                 });
             if (TrinketRegistry._registry.TryGetValue(id, out var entry))
@@ -116,7 +114,7 @@ public static class MiscTrinketAutoRegistrar
         }
 
         if (allResolved) _done = true;
-        if (anyUntilLoaded)
+        if (anyRegistered)
             Plugin.Log?.LogInfo($"[AutoMisc] Pass complete — allResolved={allResolved}");
     }
 }

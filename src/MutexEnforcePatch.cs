@@ -64,19 +64,19 @@ namespace TrinketAndBindingFramework
             // id is used.
             var entry = TrinketRegistry.FindEntryForTrinket(t);
             if (entry == null) return;
-            List<string> mutualSpokes = null;
+            List<string> groupIds = null;
             foreach (var g in TrinketRegistry._mutexGroups)
             {
-                if (g.Value.Contains(entry.id)) { mutualSpokes = g.Value; break; }
+                if (g.Value.Contains(entry.id)) { groupIds = g.Value; break; }
             }
-            if (mutualSpokes == null) return;
+            if (groupIds == null) return;
             for (int i = __instance.selectedTrinkets.Count - 1; i >= 0; i--)
             {
                 var other = __instance.selectedTrinkets[i];
                 var e = TrinketRegistry.FindEntryForTrinket(other);
                 // Every selected member of that group is dropped, so at most one of the group is
                 // held after the pick.
-                if (e != null && mutualSpokes.Contains(e.id))
+                if (e != null && groupIds.Contains(e.id))
                     __instance.selectedTrinkets.RemoveAt(i);
             }
         }

@@ -180,11 +180,11 @@ namespace TrinketAndBindingFramework
                 // Falls back to the id when the title is null. Only the lookup uses the trimmed
                 // form; the untrimmed title is what gets registered.
                 string title = perk.title ?? perk.id;
-                if (_byTitle.TryGetValue(title.Trim(), out var klass))
+                if (_byTitle.TryGetValue(title.Trim(), out var classification))
                 {
-                    isTrinket = klass.isTrinket;
-                    color     = klass.color;
-                    nest      = klass.nest;
+                    isTrinket = classification.isTrinket;
+                    color     = classification.color;
+                    nest      = classification.nest;
                 }
                 else
                 {
@@ -193,9 +193,8 @@ namespace TrinketAndBindingFramework
                     Plugin.Log?.LogInfo($"[AutoPerks] No classification for title='{title}' id='{perk.id}' type={perk.perkType} cost={perk.cost} — defaulting to binding. desc='{perk.description}'");
                 }
 
-                var p = perk;
                 // The provider hands back a new one-element list holding this perk on every call.
-                Func<List<Perk>> provider = () => new List<Perk> { p };
+                Func<List<Perk>> provider = () => new List<Perk> { perk };
                 if (isTrinket)
                 {
                     // A cost of zero or less is registered as 1.

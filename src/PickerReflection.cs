@@ -32,7 +32,7 @@ namespace TrinketAndBindingFramework
             var dt = DescriptionTextField.Get(picker) as UnityEngine.Object;
             // The comparison uses Unity's overloaded null check, so a destroyed text component
             // counts as missing.
-            return dt != null && (dt as UnityEngine.Object) != null;
+            return dt != null;
         }
 
         public static UI_TrinketPicker GetParentPicker(UI_TrinketPicker_Icon icon)

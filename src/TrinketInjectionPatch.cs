@@ -111,7 +111,7 @@ namespace TrinketAndBindingFramework
         /// <summary>
         /// Ordering rules, applied in turn: trinkets that are not framework-registered (including
         /// any without an entry) go first. Then bucket, then category (a missing entry counts as
-        /// 2), then grey titles before coloured ones, then tier, then title ignoring case. Example:
+        /// Other), then grey titles before coloured ones, then tier, then title ignoring case. Example:
         /// with equal bucket and category, a grey tier-1 entry still sorts before a coloured tier-0
         /// one.
         /// </summary>
@@ -124,12 +124,12 @@ namespace TrinketAndBindingFramework
             bool fb = eb != null && eb.isFrameworkRegistered;
             if (fa != fb) return fa ? 1 : -1;
 
-            int ba = ea != null ? (int)ea.bucket : 0;
-            int bb = eb != null ? (int)eb.bucket : 0;
+            int ba = ea != null ? (int)ea.bucket : (int)TrinketRegistry.Bucket.Vanilla;
+            int bb = eb != null ? (int)eb.bucket : (int)TrinketRegistry.Bucket.Vanilla;
             if (ba != bb) return ba - bb;
 
-            int ca = ea != null ? (int)ea.category : 2;
-            int cb = eb != null ? (int)eb.category : 2;
+            int ca = ea != null ? (int)ea.category : (int)TrinketRegistry.Category.Other;
+            int cb = eb != null ? (int)eb.category : (int)TrinketRegistry.Category.Other;
             if (ca != cb) return ca - cb;
 
             bool greyA = TrinketRegistry.IsGrey(ea != null ? ea.titleColor : null);
@@ -156,7 +156,7 @@ namespace TrinketAndBindingFramework
         {
             // Fallback icons are borrowed from the gamemode's lists as they stand before
             // InjectInto clears them.
-            Sprite defaultClimbingIcon = FindBorrowableIcon(gamemode.availableTrinkets?.trinkets);
+            Sprite defaultTrinketIcon = FindBorrowableIcon(gamemode.availableTrinkets?.trinkets);
             Sprite defaultBindingIcon = FindBorrowableIcon(gamemode.availableTrinkets?.bindings);
 
             foreach (var kvp in TrinketRegistry._registry)
@@ -174,7 +174,7 @@ namespace TrinketAndBindingFramework
                 // same image.
                 if (e.runtime.icon == null)
                 {
-                    Sprite defaultIcon = e.isBinding ? defaultBindingIcon : defaultClimbingIcon;
+                    Sprite defaultIcon = e.isBinding ? defaultBindingIcon : defaultTrinketIcon;
                     e.runtime.icon = e.icon ?? defaultIcon;
                     e.runtime.lockIcon = e.runtime.icon;
                 }

@@ -36,13 +36,13 @@ public static class UnusedVanillaTrinketAutoRegistrar
     {
         if (_done) return;
 
-        bool anyUntilLoaded = false;
+        bool anyRegistered = false;
         bool allResolved = true;
 
         foreach (var def in _items)
         {
             string id = "cici_unused_" + def.prefabName;
-            if (TrinketRegistry._registry.ContainsKey(id)) { anyUntilLoaded = true; continue; }
+            if (TrinketRegistry._registry.ContainsKey(id)) { anyRegistered = true; continue; }
 
             Item_Object? io = null;
             try
@@ -59,14 +59,13 @@ public static class UnusedVanillaTrinketAutoRegistrar
                 continue;
             }
 
-            anyUntilLoaded = true;
+            anyRegistered = true;
             // This registrar always uses the item's own sprite, with no icon override.
             var sprite = io.itemData?.normalSprite;
-            var ioRef = io;
             TrinketRegistry.RegisterTrinket(
                 id, def.title, def.description, flavorText: "",
                 cost: 1, scoreMultiplierBonus: 0f, scoreBonus: 0, icon: sprite,
-                itemsToGrantFactory: () => new System.Collections.Generic.List<Item_Object> { ioRef },
+                itemsToGrantFactory: () => new System.Collections.Generic.List<Item_Object> { io },
                 perksToGrantFactory: null, pouchesToGrant: 0);
             if (TrinketRegistry._registry.TryGetValue(id, out var entry))
             {
@@ -79,7 +78,7 @@ public static class UnusedVanillaTrinketAutoRegistrar
         }
 
         if (allResolved) _done = true;
-        if (anyUntilLoaded)
+        if (anyRegistered)
             Plugin.Log?.LogInfo($"[AutoUnused] Pass complete — allResolved={allResolved}");
     }
 }
