@@ -21,7 +21,7 @@ namespace TrinketAndBindingFramework
         static bool Prefix(object sender, LogEventArgs eventArgs)
         {
             if (sender is UnityLogSource || !PurpleLog.IsOurs(eventArgs.Source)) return true;
-            if (PurpleLog.KeepErrorsRed && ((int)eventArgs.Level & 3) != 0) return true;
+            if (PurpleLog.KeepErrorsRed && (eventArgs.Level & (LogLevel.Fatal | LogLevel.Error)) != 0) return true;
 
             if (getDisplayedLevel is null)
             {
@@ -37,10 +37,10 @@ namespace TrinketAndBindingFramework
             {
                 Type consoleManager = AccessTools.TypeByName("BepInEx.ConsoleManager");
 
-                MethodInfo setField = consoleManager is null ? null : AccessTools.Method(consoleManager, "SetConsoleColor", new Type[] { typeof(ConsoleColor) });
+                MethodInfo setColorMethod = consoleManager is null ? null : AccessTools.Method(consoleManager, "SetConsoleColor", new Type[] { typeof(ConsoleColor) });
                 PropertyInfo streamProp = consoleManager is null ? null : AccessTools.Property(consoleManager, "ConsoleStream");
 
-                if (setField == null || streamProp == null)
+                if (setColorMethod == null || streamProp == null)
                 {
                     // With these fallbacks the stream is always null, so every line goes back to
                     // normal printing.
@@ -49,7 +49,7 @@ namespace TrinketAndBindingFramework
                 }
                 else
                 {
-                    setColor = (Action<ConsoleColor>)Delegate.CreateDelegate(typeof(Action<ConsoleColor>), setField);
+                    setColor = (Action<ConsoleColor>)Delegate.CreateDelegate(typeof(Action<ConsoleColor>), setColorMethod);
                     getStream = (Func<TextWriter>)Delegate.CreateDelegate(typeof(Func<TextWriter>), streamProp.GetGetMethod(true));
                 }
             }

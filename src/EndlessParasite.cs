@@ -147,18 +147,18 @@ namespace TrinketAndBindingFramework
 
         // Pitons and rebar are re-rolled on every pass, loop 0 included.
         // Scanners and inoculators are only re-rolled from the second pass on.
-        private static void Roll(Item_Object __instance)
+        private static void Roll(Item_Object itemObject)
         {
-            if (!Active || __instance == null || __instance.itemData == null) return;
+            if (!Active || itemObject == null || itemObject.itemData == null) return;
             // _prisonSpawnedAt starts at -100, so nothing is rolled until the extraction level has
             // spawned, and nothing after 5 seconds past that.
             if (Time.time - _prisonSpawnedAt > RollWindowSec) return;
-            Item item = __instance.itemData;
+            Item item = itemObject.itemData;
             string kind = item.prefabName;
             // Each item is rolled at most once. The mark is set before the swap is tried, so a
             // failed or same-kind pick is not retried either.
             if (string.IsNullOrEmpty(kind) || Rolled(item)) return;
-            if (IsPlayersItem(__instance)) return;
+            if (IsPlayersItem(itemObject)) return;
             string[] rerolls = null;
             if (kind == "Item_Piton" || kind == "Item_AutoPiton") rerolls = PitonKinds;
             else if (Array.IndexOf(RebarKinds, kind) >= 0) rerolls = RebarKinds;
@@ -181,7 +181,7 @@ namespace TrinketAndBindingFramework
                     // With a chance of 0.10, about nine scanners in ten are simply removed.
                     if (UnityEngine.Random.value >= ScannerSpotGunChance)
                     {
-                        UnityEngine.Object.Destroy(__instance.gameObject);
+                        UnityEngine.Object.Destroy(itemObject.gameObject);
                         Plugin.Log?.LogInfo("[EndlessParasite] " + kind + " → nothing");
                         return;
                     }
@@ -192,7 +192,7 @@ namespace TrinketAndBindingFramework
                         && UnityEngine.Random.Range(0, rerolls.Length + 1) == rerolls.Length)
                     {
                         bool done = false;
-                        try { done = ScannerSpotExtra(__instance); }
+                        try { done = ScannerSpotExtra(itemObject); }
                         catch (Exception e)
                         {
                             Plugin.Log?.LogWarning("[EndlessParasite] extra spawner failed: "
@@ -215,16 +215,16 @@ namespace TrinketAndBindingFramework
                     Plugin.Log?.LogWarning("[EndlessParasite] no prefab '" + pick + "'");
                     return;
                 }
-                Transform old = __instance.transform;
+                Transform old = itemObject.transform;
                 GameObject clone = UnityEngine.Object.Instantiate(
                     prefab, old.position, old.rotation, old.parent);
-                Item_Object midSwap = clone.GetComponent<Item_Object>();
+                Item_Object cloneItem = clone.GetComponent<Item_Object>();
                 // The clone's own Start runs later. Its mark keeps it from being rolled a second
                 // time.
-                if (midSwap != null && midSwap.itemData != null) MarkRolled(midSwap.itemData);
+                if (cloneItem != null && cloneItem.itemData != null) MarkRolled(cloneItem.itemData);
                 clone.SetActive(true);
                 item.prefabName = "Item_EP_Swapped";
-                UnityEngine.Object.Destroy(__instance.gameObject);
+                UnityEngine.Object.Destroy(itemObject.gameObject);
                 Plugin.Log?.LogInfo("[EndlessParasite] " + kind + " → " + pick);
             }
             catch (Exception e)

@@ -46,13 +46,13 @@ namespace TrinketAndBindingFramework
         static readonly Dictionary<string, (string lvlAsset, string rel)> SourcePaths =
             new Dictionary<string, (string, string)>
             {
-                ["terminal"] = ("M1_Silos_SafeArea_Endless_01",
+                ["terminal"] = (SourceLevel,
                     "Entities (1)/Props/Prop_UpgradeConsole_Main_Endless"),
-                ["vending"] = ("M1_Silos_SafeArea_Endless_01",
+                ["vending"] = (SourceLevel,
                     "Entities (1)/Prop_VendingMachine.01"),
-                ["recycler"] = ("M1_Silos_SafeArea_Endless_01",
+                ["recycler"] = (SourceLevel,
                     "Entities (1)/Props/UPG_Recycler/Prop_Recycler"),
-                ["cell"] = ("MH_Extraction_Prison_01",
+                ["cell"] = (PrisonLevelAsset,
                     HmLocators + "/PC-Gastric/Item_Powercell.09"),
             };
 
@@ -292,7 +292,7 @@ namespace TrinketAndBindingFramework
         {
             // The ray starts 0.2 above the spot and runs 6.2, so it finds ground up to 6 below,
             // even when the spot sits slightly inside it. With no hit the stored spot is kept.
-            if (Physics.Raycast(world + Vector3.up * 0.2f, Vector3.down, out RaycastHit hit, 6.2f, -1,
+            if (Physics.Raycast(world + Vector3.up * 0.2f, Vector3.down, out RaycastHit hit, 6.2f, Physics.AllLayers,
                     QueryTriggerInteraction.Ignore))
                 return hit.point + Vector3.up * SnapLift;
             return world;
@@ -409,7 +409,7 @@ namespace TrinketAndBindingFramework
                     Vector3 at = player.transform.position + fwd * 2f;
                     // Drops onto ground between 1.5 above and 4.5 below the point. With no hit the
                     // prop stays at the player's foot height.
-                    if (Physics.Raycast(at + Vector3.up * 1.5f, Vector3.down, out RaycastHit hit, 6f, -1,
+                    if (Physics.Raycast(at + Vector3.up * 1.5f, Vector3.down, out RaycastHit hit, 6f, Physics.AllLayers,
                             QueryTriggerInteraction.Ignore))
                         at = hit.point;
                     // Checked here to return a specific message; Spawn would fail without one.

@@ -25,11 +25,10 @@ namespace TrinketAndBindingFramework
             _registered = true;
             try
             {
-                foreach (string name in new[] { "ep_edit", "ep_spawn", "ep_list", "ep_select", "ep_delete", "ep_clear", "ep_save" })
+                foreach (string cmd in new[] { "ep_edit", "ep_spawn", "ep_list", "ep_select", "ep_delete", "ep_clear", "ep_save" })
                 {
                     // Each handler captures its own command name and passes it to Cmd as the
                     // switch key.
-                    string cmd = name;
                     CommandConsole.BuildCommand(cmd, (string[] a) =>
                     {
                         CommandConsole.Log(EndlessProps.Cmd(a, cmd));

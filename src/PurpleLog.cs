@@ -25,9 +25,9 @@ namespace TrinketAndBindingFramework
         /// </summary>
         public static bool IsOurs(ILogSource source)
         {
-            string n = source?.SourceName;
-            if (string.IsNullOrEmpty(n)) return false;
-            return n.StartsWith(Prefix, StringComparison.Ordinal) || claimed.Contains(n);
+            string name = source?.SourceName;
+            if (string.IsNullOrEmpty(name)) return false;
+            return name.StartsWith(Prefix, StringComparison.Ordinal) || claimed.Contains(name);
         }
     }
 }

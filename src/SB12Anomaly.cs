@@ -1351,7 +1351,7 @@ namespace TrinketAndBindingFramework
                     bool organic = false;
                     // The ray goes 4 units along the player's down over all layers and ignores
                     // triggers.
-                    if (Physics.Raycast(__instance.transform.position, -__instance.transform.up, out RaycastHit hit, 4f, -1,
+                    if (Physics.Raycast(__instance.transform.position, -__instance.transform.up, out RaycastHit hit, 4f, Physics.AllLayers,
                         QueryTriggerInteraction.Ignore))
                     {
                         for (Transform t = hit.collider.transform; t != null; t = t.parent)

@@ -44,8 +44,8 @@ namespace TrinketAndBindingFramework
         {
             if (settingRoot == null) return;
 
-            var iconRootRt = settingRoot as RectTransform;
-            if (iconRootRt == null) return;
+            var settingRootRt = settingRoot as RectTransform;
+            if (settingRootRt == null) return;
 
             // Already wrapped — nothing to do.
             if (settingRoot.parent != null && settingRoot.parent.name == ScrollViewportName) return;
@@ -59,11 +59,11 @@ namespace TrinketAndBindingFramework
             // anything is reparented.
             Canvas.ForceUpdateCanvases();
 
-            var originalSize   = iconRootRt.rect.size;
-            var originalAnchor = iconRootRt.anchorMin;
-            var originalPivot  = iconRootRt.pivot;
-            var originalPos    = iconRootRt.anchoredPosition;
-            var originalSD     = iconRootRt.sizeDelta;
+            var originalSize   = settingRootRt.rect.size;
+            var originalAnchor = settingRootRt.anchorMin;
+            var originalPivot  = settingRootRt.pivot;
+            var originalPos    = settingRootRt.anchoredPosition;
+            var originalSD     = settingRootRt.sizeDelta;
 
             // ── 1. Build the clipping viewport ──
             // Anchored like the content root's original footprint, then pulled
@@ -72,7 +72,7 @@ namespace TrinketAndBindingFramework
             var vpRt = (RectTransform)vpGo.transform;
             vpRt.SetParent(parent, false);
             vpRt.anchorMin = originalAnchor;
-            vpRt.anchorMax = iconRootRt.anchorMax;
+            vpRt.anchorMax = settingRootRt.anchorMax;
             vpRt.pivot     = originalPivot;
             // With a centre pivot, this keeps the top edge fixed and lifts the bottom edge. With
             // insets 0 and 30: the centre moves up 15 and the height shrinks by 30, so the bottom
@@ -82,21 +82,21 @@ namespace TrinketAndBindingFramework
             vpRt.sizeDelta = originalSD + new Vector2(0f, -(ViewportTopInset + ViewportBottomInset));
             // Read before the reparent below so the viewport takes the content root's slot and
             // draw order.
-            vpRt.SetSiblingIndex(iconRootRt.GetSiblingIndex());
+            vpRt.SetSiblingIndex(settingRootRt.GetSiblingIndex());
 
             // worldPositionStays is false, so the old local layout is carried over. It is replaced
             // immediately below.
-            iconRootRt.SetParent(vpRt, false);
+            settingRootRt.SetParent(vpRt, false);
 
             // ── 2. Reparent content root into viewport ──
             // Top-anchored so the content drops downward as it grows.
-            iconRootRt.anchorMin = new Vector2(0f, 1f);
-            iconRootRt.anchorMax = new Vector2(1f, 1f);
-            iconRootRt.pivot     = new Vector2(0.5f, 1f);
-            iconRootRt.anchoredPosition = Vector2.zero;
+            settingRootRt.anchorMin = new Vector2(0f, 1f);
+            settingRootRt.anchorMax = new Vector2(1f, 1f);
+            settingRootRt.pivot     = new Vector2(0.5f, 1f);
+            settingRootRt.anchoredPosition = Vector2.zero;
             // Width 0 with stretched anchors means full viewport width. The height starts at the
             // pre-wrap height until the fitter resizes it.
-            iconRootRt.sizeDelta = new Vector2(0f, originalSize.y);
+            settingRootRt.sizeDelta = new Vector2(0f, originalSize.y);
 
             // ── 3. Clipping mask + ScrollRect ──
             vpGo.AddComponent<RectMask2D>();
@@ -109,15 +109,15 @@ namespace TrinketAndBindingFramework
             // Reuse an existing ContentSizeFitter or add one. Vertical
             // PreferredSize keeps sizeDelta.y in sync with the rows' preferred
             // heights; horizontal stays Unconstrained.
-            var csf = iconRootRt.GetComponent<ContentSizeFitter>()
-                      ?? iconRootRt.gameObject.AddComponent<ContentSizeFitter>();
+            var csf = settingRootRt.GetComponent<ContentSizeFitter>()
+                      ?? settingRootRt.gameObject.AddComponent<ContentSizeFitter>();
             csf.horizontalFit = ContentSizeFitter.FitMode.Unconstrained;
             // Without a vertical fitter the content height would stay fixed at originalSize.y, and
             // longer lists would not scroll.
             csf.verticalFit   = ContentSizeFitter.FitMode.PreferredSize;
 
             var scroll = vpGo.AddComponent<ScrollRect>();
-            scroll.content           = iconRootRt;
+            scroll.content           = settingRootRt;
             scroll.viewport          = vpRt;
             scroll.horizontal        = false;
             scroll.vertical          = true;
