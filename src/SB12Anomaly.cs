@@ -93,7 +93,7 @@ namespace TrinketAndBindingFramework
                 CustomModeRegistry.Difficulty.Medium, v => Enabled = v, null, disablesLeaderboards: true);
             // ColorOverride is set only when the registry holds the entry.
             if (CustomModeRegistry._modes.TryGetValue(ModeId, out var sb12))
-                sb12.ColorOverride = TrinketPickerSectionPatch.GalnoZoHeaderColorPublic;
+                sb12.ColorOverride = TrinketPickerSectionPatch.GalnoZoHeaderColor;
             CustomModeRegistry.InjectIntoGamemode("Parasite", ModeId);
         }
 

@@ -18,7 +18,7 @@ namespace TrinketAndBindingFramework
             Action action = eventData.button == PointerEventData.InputButton.Left ? onLeft
                 : eventData.button == PointerEventData.InputButton.Right ? onRight : null;
             if (action == null) return;
-            TrinketPickerSectionPatch.EnsureVanillaClipsPublic();
+            TrinketPickerSectionPatch.EnsureVanillaClips();
             HeaderSound.Play(gameObject, TrinketPickerSectionPatch._vanillaClickClip);
             action();
         }
@@ -38,7 +38,7 @@ namespace TrinketAndBindingFramework
             _hovered = true;
             _restPosition = labelTransform.localPosition;
             labelTransform.localPosition = _restPosition + new Vector3(Nudge, 0f, 0f);
-            TrinketPickerSectionPatch.EnsureVanillaClipsPublic();
+            TrinketPickerSectionPatch.EnsureVanillaClips();
             HeaderSound.Play(gameObject, TrinketPickerSectionPatch._vanillaHoverClip);
         }
 

@@ -332,16 +332,8 @@ namespace TrinketAndBindingFramework
         private static readonly Color VanillaBindingHeaderColor = ParseHex("#E03434");
 
         // GalnoZo mod-author headers tint a deep gold so they read as branded rather than vanilla.
-        internal static readonly Color GalnoZoHeaderColorPublic = ParseHex("#FFD700");
-        internal static readonly Color VanillaTrinketHeaderColorPublic = ParseHex("#FD44FF");
-
-        /// <summary>
-        /// Static field initialisers run in textual order, so these copies must stay below the
-        /// public fields they read. If they were moved above them, they would capture the default
-        /// clear-black Color.
-        /// </summary>
-        private static readonly Color VanillaTrinketHeaderColor = VanillaTrinketHeaderColorPublic;
-        private static readonly Color GalnoZoHeaderColor = GalnoZoHeaderColorPublic;
+        internal static readonly Color GalnoZoHeaderColor = ParseHex("#FFD700");
+        internal static readonly Color VanillaTrinketHeaderColor = ParseHex("#FD44FF");
 
         // Trinkets always placed in WK's Misc bucket.
         private static readonly HashSet<string> MiscTrinketSoNames = new HashSet<string>(StringComparer.Ordinal)
@@ -368,9 +360,7 @@ namespace TrinketAndBindingFramework
         // Resolve vanilla UI audio clips once, lazily on the first menu open.
         // Vanilla UT_ButtonAudio components hold the hover/click clips; the
         // first non-null of each is stashed for our header components.
-        internal static void EnsureVanillaClipsPublic() { EnsureVanillaClips(); }
-
-        private static void EnsureVanillaClips()
+        internal static void EnsureVanillaClips()
         {
             if (_vanillaClipsResolved) return;
             // Set before the search, so neither a failure nor a scene without UT_ButtonAudio is
@@ -423,13 +413,13 @@ namespace TrinketAndBindingFramework
         }
         // Split a set of icons by registry category — index 0 = trinkets (and
         // non-perk bindings), 1 = items, 2 = perks.
-        private static List<Transform>[] ClassifyVanillaByCategory(List<Transform> vanillaIcons)
+        private static List<Transform>[] ClassifyByCategory(List<Transform> icons)
         {
-            List<Transform> vanilla = new List<Transform>();
+            List<Transform> trinkets = new List<Transform>();
             List<Transform> items = new List<Transform>();
             List<Transform> perks = new List<Transform>();
 
-            foreach (Transform icon in vanillaIcons)
+            foreach (Transform icon in icons)
             {
                 // An icon without UI_TrinketPicker_Icon, or whose trinket has no registry entry,
                 // lands in the first group.
@@ -440,14 +430,14 @@ namespace TrinketAndBindingFramework
                 if (e == null)
                 {
                     // No registry metadata — safe default.
-                    vanilla.Add(icon);
+                    trinkets.Add(icon);
                     continue;
                 }
 
                 // Bindings that aren't perks stay in the first group.
                 if (e.isBinding && e.category != TrinketRegistry.Category.Perk)
                 {
-                    vanilla.Add(icon);
+                    trinkets.Add(icon);
                     continue;
                 }
 
@@ -464,14 +454,14 @@ namespace TrinketAndBindingFramework
                         break;
                     case TrinketRegistry.Category.Trinket:
                     default:
-                        vanilla.Add(icon);
+                        trinkets.Add(icon);
                         break;
                 }
             }
 
             // Fixed order: [0] trinkets, [1] items, [2] perks, matching the key and label arrays
             // in BuildSections and BuildCategoryNode.
-            return new List<Transform>[] { vanilla, items, perks };
+            return new List<Transform>[] { trinkets, items, perks };
         }
         private static List<Transform>[] ClassifyByBucket(List<Transform> wkIcons)
         {
@@ -663,8 +653,7 @@ namespace TrinketAndBindingFramework
             // Size cells proportionally to the scaled icon; the available width
             // for leaf grids is read from the icon root's rect minus the grid padding.
             Vector2 baseCellSize = _cellSize * iconScale;
-            Rect layoutRect = iconRootRT.rect;
-            float availableW = layoutRect.width - _gridPadding.left - _gridPadding.right;
+            float availableW = iconRootRT.rect.width - _gridPadding.left - _gridPadding.right;
 
             if (wkIcons.Count > 0)
             {
@@ -688,15 +677,15 @@ namespace TrinketAndBindingFramework
                     // Tint by bucket index: 0 depends on the tab, 1 to 3 have category colours,
                     // and 4 (misc) gets none and stays white.
                     Color? bucketHeaderColor = bi == 0
-                        ? (Color?)(keyPrefix == "bindings"
+                        ? (keyPrefix == "bindings"
                             ? VanillaBindingHeaderColor
                             : VanillaTrinketHeaderColor)
                         : (bi == 3
-                            ? (Color?)NestHeaderColor
+                            ? NestHeaderColor
                             : bi == 2
-                                ? (Color?)ChimneyHeaderColor
+                                ? ChimneyHeaderColor
                                 : bi == 1
-                                    ? (Color?)ParasiteHeaderColor
+                                    ? ParasiteHeaderColor
                                     : (Color?)null);
 
                     if (isVanillaGroup)
@@ -708,7 +697,7 @@ namespace TrinketAndBindingFramework
 
                         // Classify this bucket's icons by category and build
                         // the appropriate sub-containers.
-                        List<Transform>[] catSplit = ClassifyVanillaByCategory(vanillaBuckets[bi]);
+                        List<Transform>[] catSplit = ClassifyByCategory(vanillaBuckets[bi]);
                         // These keys stay "trinkets" in both tabs even where the label reads
                         // "Bindings", so saved open state does not depend on the label.
                         string[] subKeys = { "trinkets", "items", "perks" };
@@ -801,10 +790,10 @@ namespace TrinketAndBindingFramework
             HeaderClickRouter outerRouter = outerHeader.go.AddComponent<HeaderClickRouter>();
             outerRouter.onLeft = delegate
             {
-                bool o2 = !outerContainerGo.activeSelf;
-                outerContainerGo.SetActive(o2);
-                outerHeader.text.text = (o2 ? "v " : "> ") + outerLabel;
-                SectionState.SetOpen(outerKey, o2);
+                bool nowOpen = !outerContainerGo.activeSelf;
+                outerContainerGo.SetActive(nowOpen);
+                outerHeader.text.text = (nowOpen ? "v " : "> ") + outerLabel;
+                SectionState.SetOpen(outerKey, nowOpen);
             };
             // Opens the outer container first, then every top-level section recursively.
             outerRouter.onRight = delegate
@@ -956,7 +945,7 @@ namespace TrinketAndBindingFramework
                                                  float availableW,
                                                  bool alwaysSplit = false)
         {
-            List<Transform>[] byCat = ClassifyVanillaByCategory(icons);
+            List<Transform>[] byCat = ClassifyByCategory(icons);
             int nonEmpty = 0;
             foreach (List<Transform> l in byCat) if (l.Count > 0) nonEmpty++;
 
@@ -1025,10 +1014,10 @@ namespace TrinketAndBindingFramework
             HeaderClickRouter router = header.go.AddComponent<HeaderClickRouter>();
             router.onLeft = delegate
             {
-                bool o3 = !info.container.activeSelf;
-                info.container.SetActive(o3);
-                info.header.text.text = (o3 ? "v " : "> ") + info.label;
-                SectionState.SetOpen(info.key, o3);
+                bool nowOpen = !info.container.activeSelf;
+                info.container.SetActive(nowOpen);
+                info.header.text.text = (nowOpen ? "v " : "> ") + info.label;
+                SectionState.SetOpen(info.key, nowOpen);
             };
             // Right click opens this group and every closed section beneath it; left click toggles
             // only this one.
@@ -1063,7 +1052,7 @@ namespace TrinketAndBindingFramework
             GridLayoutGroup grid = container.AddComponent<GridLayoutGroup>();
             // Leaf grids use half the vanilla spacing, so 8×8 becomes 4×4. Vertical padding is
             // dropped so stacked leaves sit tight under their headers.
-            grid.spacing = _gridSpacing * 0.5f;
+            grid.spacing = _gridSpacing * SpacingScale;
             grid.padding = new RectOffset(_gridPadding.left, _gridPadding.right, 0, 0);
             grid.childAlignment = TextAnchor.UpperCenter;
             grid.startAxis = _gridStartAxis;
@@ -1126,10 +1115,10 @@ namespace TrinketAndBindingFramework
             {
                 // The toggle reads the container's activeSelf, so it always inverts what is on
                 // screen, then stores the result.
-                bool o4 = !info.container.activeSelf;
-                info.container.SetActive(o4);
-                info.header.text.text = (o4 ? "v " : "> ") + info.label;
-                SectionState.SetOpen(info.key, o4);
+                bool nowOpen = !info.container.activeSelf;
+                info.container.SetActive(nowOpen);
+                info.header.text.text = (nowOpen ? "v " : "> ") + info.label;
+                SectionState.SetOpen(info.key, nowOpen);
             };
             return info;
         }
