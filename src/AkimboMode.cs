@@ -18,7 +18,7 @@ namespace TrinketAndBindingFramework
             CustomModeRegistry.Register(ModeId, Title, "The Akimbo setting.",
                 CustomModeRegistry.Difficulty.Easy, null, null, true);
             // "*" adds the setting to every pooled gamemode.
-            CustomModeRegistry.InjectIntoGamemode("*", ModeId);
+            CustomModeRegistry.InjectIntoGamemode(CustomModeRegistry.AllGamemodes, ModeId);
         }
     }
 }

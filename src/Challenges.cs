@@ -247,9 +247,9 @@ namespace TrinketAndBindingFramework
             viewport.offsetMin = new Vector2(4f, 4f);
             viewport.offsetMax = new Vector2(-4f, -4f);
             viewport.gameObject.AddComponent<RectMask2D>();
-            var mask = viewport.gameObject.AddComponent<Image>();
+            var viewportImage = viewport.gameObject.AddComponent<Image>();
             // Barely visible, but it gives the viewport a graphic that can receive pointer input.
-            mask.color = new Color(0f, 0f, 0f, 0.01f);
+            viewportImage.color = new Color(0f, 0f, 0f, 0.01f);
 
             _content = NewRect("Content", viewport);
             _content.anchorMin = new Vector2(0f, 1f);

@@ -49,7 +49,7 @@ namespace TrinketAndBindingFramework
                 Plugin.Log?.LogWarning("[CustomModeRegistry] empty id, skipped");
                 return;
             }
-            TrinketRegistry.DetectCallingMod(out var _smName, out var _smGuid);
+            TrinketRegistry.DetectCallingMod(out var sourceModName, out var sourceModGuid);
             // Registering an id again replaces the whole entry and drops its Gamemodes scope and
             // RuntimeSetting.
             _modes[id] = new Mode
@@ -62,10 +62,10 @@ namespace TrinketAndBindingFramework
                 ExclusiveSettingIds  = exclusiveSettingIds != null ? new List<string>(exclusiveSettingIds) : new List<string>(),
                 DisablesLeaderboards = disablesLeaderboards,
                 HoverCreditText      = hoverCreditText,
-                SourceMod            = _smName,
-                SourceModGuid        = _smGuid,
+                SourceMod            = sourceModName,
+                SourceModGuid        = sourceModGuid,
             };
-            Plugin.Log?.LogInfo($"[CustomModeRegistry] mode: {id}" + (_smName != null ? $" (from {_smName})" : ""));
+            Plugin.Log?.LogInfo($"[CustomModeRegistry] mode: {id}" + (sourceModName != null ? $" (from {sourceModName})" : ""));
         }
 
         internal static readonly Dictionary<string, Mode> _modes =
@@ -311,12 +311,12 @@ namespace TrinketAndBindingFramework
                     try { __instance.toggle.SetIsOnWithoutNotify(false); }
                     catch { try { __instance.toggle.isOn = false; } catch { } }
                 }
-                var bDisabledPanel = GamemodeSettingUnlockBypass.GetPanel(__instance);
-                M_Gamemode bDisabledGm = bDisabledPanel?.GetGamemode();
-                var bDisabledSm = bDisabledGm != null
-                    ? StatManager.saveData?.GetGameMode(bDisabledGm.gamemodeName) : null;
-                if (bDisabledSm == null) return;
-                bDisabledSm.activeSettings?.Remove(gs.id);
+                var lockedPanel = GamemodeSettingUnlockBypass.GetPanel(__instance);
+                M_Gamemode lockedGm = lockedPanel?.GetGamemode();
+                var lockedSave = lockedGm != null
+                    ? StatManager.saveData?.GetGameMode(lockedGm.gamemodeName) : null;
+                if (lockedSave == null) return;
+                lockedSave.activeSettings?.Remove(gs.id);
                 return;
             }
             try { mode.OnToggle?.Invoke(b); }
@@ -332,10 +332,10 @@ namespace TrinketAndBindingFramework
             // Mutual-link partners are recoloured, because their link colour depends on this
             // mode's state.
             CustomModeLinks.RefreshLinkedSetting(__instance);
-            foreach (var go in UnityEngine.Object.FindObjectsOfType<UI_GamemodeOptionsText>())
+            foreach (var optionsText in UnityEngine.Object.FindObjectsOfType<UI_GamemodeOptionsText>())
             {
-                if (go == null) continue;
-                try { go.Refresh(); } catch { }
+                if (optionsText == null) continue;
+                try { optionsText.Refresh(); } catch { }
             }
         }
 
@@ -363,11 +363,11 @@ namespace TrinketAndBindingFramework
             string rawName       = __instance.gamemodeName ?? "";
             string effectiveName = rawName;
             // An alias takes both its scope and its active settings from the source gamemode. If
-            // no gamemode with that name is found, staleGm is null and every applicable mode is
+            // no gamemode with that name is found, settingsGm is null and every applicable mode is
             // started as off.
             if (CustomModeRegistry._gamemodeAliases.TryGetValue(rawName, out var aliasTarget))
                 effectiveName = aliasTarget;
-            var staleGm   = effectiveName == rawName
+            var settingsGm   = effectiveName == rawName
                             ? __instance
                             : FindGamemodeByName(effectiveName);
             foreach (var kvp in CustomModeRegistry._modes)
@@ -386,7 +386,7 @@ namespace TrinketAndBindingFramework
                 }
                 bool active = false;
                 // A failed HasActiveSetting call counts as inactive.
-                try { active = staleGm?.HasActiveSetting(kvp.Key) ?? false; } catch { }
+                try { active = settingsGm?.HasActiveSetting(kvp.Key) ?? false; } catch { }
                 try { kvp.Value.OnToggle?.Invoke(active); }
                 catch (Exception ex)
                 { Plugin.Log?.LogWarning($"[CustomMode] Start sync {kvp.Key} failed: {ex.Message}"); }
@@ -429,8 +429,8 @@ namespace TrinketAndBindingFramework
             // not it was saved as active.
             foreach (var id in CustomModeRegistry._disabledLocks.Keys)
             {
-                if (!CustomModeRegistry._modes.TryGetValue(id, out var mode2)) continue;
-                try { mode2.OnToggle?.Invoke(false); } catch { }
+                if (!CustomModeRegistry._modes.TryGetValue(id, out var lockedMode)) continue;
+                try { lockedMode.OnToggle?.Invoke(false); } catch { }
             }
         }
     }

@@ -311,11 +311,11 @@ namespace TrinketAndBindingFramework
             // A destroyed label compares equal to null under Unity's equality, so it gets rebuilt.
             if (_byPicker.TryGetValue(picker, out var cached) && cached != null) return;
 
-            RectTransform canvas = picker.transform as RectTransform;
-            if (canvas == null) return;
+            RectTransform pickerRect = picker.transform as RectTransform;
+            if (pickerRect == null) return;
 
             // Reuses a label found on the picker by object name instead of adding a duplicate.
-            RectTransform label = canvas.Find(ObjectName) as RectTransform;
+            RectTransform label = pickerRect.Find(ObjectName) as RectTransform;
             TextMeshProUGUI text;
 
             if (label != null)
@@ -326,7 +326,7 @@ namespace TrinketAndBindingFramework
             {
                 var go = new GameObject(ObjectName, typeof(RectTransform));
                 var rt = (RectTransform)go.transform;
-                rt.SetParent(canvas, false);
+                rt.SetParent(pickerRect, false);
                 rt.anchorMin = new Vector2(0.5f, 1f);
                 rt.anchorMax = new Vector2(0.5f, 1f);
                 rt.pivot = new Vector2(0.5f, 1f);

@@ -44,7 +44,7 @@ namespace TrinketAndBindingFramework
                 "Never have I felt more comforted by my own solitude than now.", CustomModeRegistry.Difficulty.Easy, null, null, true);
 
             // "*" adds the setting to every pooled gamemode.
-            CustomModeRegistry.InjectIntoGamemode("*", ModeId);
+            CustomModeRegistry.InjectIntoGamemode(CustomModeRegistry.AllGamemodes, ModeId);
         }
 
         static void Remove(Component c, string what)

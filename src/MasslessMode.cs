@@ -30,7 +30,7 @@ namespace TrinketAndBindingFramework
                 {
                     M_Gamemode gm = CL_GameManager.GetCurrentGamemode();
                     // Liminality's id also switches this mode on.
-                    return gm != null && (gm.HasActiveSetting(ModeId) || gm.HasActiveSetting("galnozo_liminal_mode"));
+                    return gm != null && (gm.HasActiveSetting(ModeId) || gm.HasActiveSetting(LiminalMode.ModeId));
                 } catch { return false; }
             }
         }
@@ -40,7 +40,7 @@ namespace TrinketAndBindingFramework
             CustomModeRegistry.Register(ModeId, Title, "No Mass, no Teeth, no Mouth, no Face, no Hunter, no Phage.",
                 CustomModeRegistry.Difficulty.Easy, null, null, true);
             // "*" adds the setting to every pooled gamemode.
-            CustomModeRegistry.InjectIntoGamemode("*", ModeId);
+            CustomModeRegistry.InjectIntoGamemode(CustomModeRegistry.AllGamemodes, ModeId);
         }
 
         // The floor is switched off through its own "active" field, parked and deactivated.

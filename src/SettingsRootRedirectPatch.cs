@@ -19,7 +19,7 @@ namespace TrinketAndBindingFramework
     /// </para>
     /// <para>
     /// <c>Prefix</c> so the redirect happens before <c>FillSettings</c>
-    /// renders, and at priority 800 so it runs ahead of other prefixes.
+    /// renders, and at <c>Priority.First</c> so it runs ahead of other prefixes.
     /// </para>
     /// </summary>
     [HarmonyPatch(typeof(UI_GamemodeScreen_Panel), "FillSettings")]
@@ -29,7 +29,7 @@ namespace TrinketAndBindingFramework
         private const string SettingsListPath =
             "Pages/Gamemode_NewGame_Screen/NewGame_Settings_Page/PickerTab_Settings/Setting Panel Info";
 
-        [HarmonyPrefix, HarmonyPriority(800)]
+        [HarmonyPrefix, HarmonyPriority(Priority.First)]
         public static void Prefix(UI_GamemodeScreen_Panel __instance)
         {
             if (__instance == null) return;

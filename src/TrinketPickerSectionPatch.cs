@@ -55,9 +55,9 @@ namespace TrinketAndBindingFramework
         internal static int _pulsePhaseCounter;
 
         // Postfix builds the sections after ReloadTrinkets has populated the icon
-        // roots. Priority 200 runs after default-priority postfixes.
+        // roots. Priority.Low runs after default-priority postfixes.
         [HarmonyPostfix]
-        [HarmonyPriority(200)]
+        [HarmonyPriority(Priority.Low)]
         public static void Postfix(UI_TrinketPicker __instance)
         {
             if (__instance == null) return;
