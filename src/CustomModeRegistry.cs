@@ -367,7 +367,7 @@ namespace TrinketAndBindingFramework
             // started as off.
             if (CustomModeRegistry._gamemodeAliases.TryGetValue(rawName, out var aliasTarget))
                 effectiveName = aliasTarget;
-            var settingsGm   = effectiveName == rawName
+            var settingsGm = effectiveName == rawName
                             ? __instance
                             : FindGamemodeByName(effectiveName);
             foreach (var kvp in CustomModeRegistry._modes)
